@@ -1,0 +1,15 @@
+using Ixdalin.AmcGateway.Models;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Ixdalin.AmcGateway.Application.Services.Firmware
+{
+	internal interface IDeviceUpgradeFirmwareService
+	{
+		/// <summary>
+		/// Reads the firmware from a caller-supplied stream.
+		/// </summary>
+		Task UpgradeAsync(AmcEndpoint amcEndpoint, Stream firmware, CancellationToken cancellationToken = default);
+	}
+}

@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Ixdalin.AmcGateway.Controllers;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace Ixdalin.AmcGateway.Services
+{
+    /// <summary>
+    /// Serives to Run all Controllers
+    /// </summary>
+    internal sealed class ControllerHostingService : BackgroundService
+    {
+        private readonly ILogger<ControllerHostingService> _logger;
+        private readonly List<INamedPipeController> _controllers;
+
+        public ControllerHostingService(
+            ILogger<ControllerHostingService> logger,
+            IEnumerable<INamedPipeController> controllers)
+        {
+            _logger = logger ?? throw new ArgumentNullException(nameof(logger));
+            // Null entries are dropped first, so a sequence holding only nulls also fails the
+            // empty check.
+            _controllers = controllers?.Where(x => x != null).ToList() ?? throw new ArgumentNullException(nameof(controllers));
+
+            if (_controllers.Count == 0)
+            {
+                throw new ArgumentException("No controller provided", nameof(controllers));
+            }
+        }
+
+        /// <summary>
+        /// Each controller loop is started and not awaited, so this returns at once and the host
+        /// finishes starting; the loops run until cancellation.
+        /// </summary>
+        protected override Task ExecuteAsync(CancellationToken cancellationToken)
+        {
+            _controllers.ForEach(controller => RunAsync(controller, cancellationToken));
+            return Task.CompletedTask;
+        }
+
+        private async Task RunAsync(INamedPipeController controller, CancellationToken cancellationToken)
+        {
+            // Yielding first keeps a controller that runs synchronously from blocking the loop
+            // that starts the other controllers.
+            await Task.Yield();
+            // The controller is restarted after any unexpected error or normal return. Only
+            // cancellation ends the loop.
+            while (!cancellationToken.IsCancellationRequested)
+            {
+                try
+                {
+                    await controller.RunAsync(cancellationToken)
+                                    .ConfigureAwait(false);
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
+                catch (Exception e)
+                {
+                    _logger.LogWarning(e, "Received unexpected exception in controller");
+                }
+            }
+        }
+    }
+}
