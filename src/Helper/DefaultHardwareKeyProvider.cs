@@ -13,12 +13,12 @@ namespace Ixdalin.AmcGateway.Helper
     /// </summary>
     internal sealed class DefaultHardwareKeyProvider : IDeviceCommunicationKeyProvider
     {
-        public Task<(byte[]? newKey, byte[]? currentKey)> GetCustomKeyAsync(EndPoint? endpoint, CancellationToken cancellationToken)
+        public Task<(byte[]? Current, byte[]? Previous)> GetCustomKeyAsync(EndPoint? endpoint, CancellationToken cancellationToken)
         {
             throw new NotSupportedException("Custom key credential not supported");
         }
 
-        public Task<(byte[]? key, bool useProvisioningKey)> GetProvisionKeyAsync(EndPoint? endpoint, CancellationToken cancellationToken)
+        public Task<(byte[]? Key, bool ProvisioningKey)> GetProvisionKeyAsync(EndPoint? endpoint, CancellationToken cancellationToken)
         {
             return Task.FromResult(((byte[]?)null, true));
         }

@@ -12,7 +12,7 @@ using Microsoft.VisualStudio.Threading;
 namespace Ixdalin.AmcGateway.NamedPipes
 {
     [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    internal sealed class NamedPipe : INamedPipe, IAsyncDisposable
+    internal sealed class NamedPipe : INamedPipe, System.IAsyncDisposable
     {
         // Maximum buffer size
         private const int MAX_BUFFER_SIZE = 1048576;
@@ -24,6 +24,7 @@ namespace Ixdalin.AmcGateway.NamedPipes
         private StreamReader _reader;
         private StreamWriter _writer;
         private readonly ITelegramFormatter _formatter;
+        private bool _endOfStream;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="NamedPipe"/> class.
@@ -53,13 +54,16 @@ namespace Ixdalin.AmcGateway.NamedPipes
                 pipeName,
                 direction,
                 maxInstances,
-                PipeTransmissionMode.Message,
+                // Off Windows a pipe is a Unix socket, which only knows byte mode.
+                OperatingSystem.IsWindows() ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte,
                 PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly,
                 MAX_BUFFER_SIZE,
                 MAX_BUFFER_SIZE);
         }
 
-        public bool IsConnected => _pipe.IsConnected;
+        // Off Windows the pipe stays connected after the client has closed its end, so the end of
+        // the stream ends the session there.
+        public bool IsConnected => _pipe.IsConnected && !_endOfStream;
 
         public async Task<string> ReadLineAsync(CancellationToken cancellationToken)
         {
@@ -83,11 +87,15 @@ namespace Ixdalin.AmcGateway.NamedPipes
                                           .WithCancellation(cancellationToken)
                                           .ConfigureAwait(false);
 
-                    // Null means the client closed its end. The caller gets null and is expected
-                    // to handle end of stream.
+                    // Null means the client closed its end. The caller gets null, and the pipe no
+                    // longer counts as connected.
                     if (rt != null)
                     {
                         _logger.LogDebug("Read from pipe {0}: '{1}'", _pipeName, _formatter.FormatTelegram(rt));
+                    }
+                    else
+                    {
+                        _endOfStream = true;
                     }
 
                     return rt;

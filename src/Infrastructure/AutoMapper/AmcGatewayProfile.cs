@@ -117,7 +117,7 @@ namespace Ixdalin.AmcGateway.Infrastructure.AutoMapper
 
             // note: we fall back to type 0x02 for backwards compatibility.
             if (type.HasValue == false)
-                type = CredentialType.SHA256;
+                type = CredentialType.CustomKey;
 
             // Throws FormatException if the text is not valid Base64.
             var data = Convert.FromBase64String(key);

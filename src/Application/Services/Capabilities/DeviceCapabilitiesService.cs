@@ -31,7 +31,7 @@ namespace Ixdalin.AmcGateway.Application.Services.Capabilities
             }
 
             /// <inheritdoc />
-            public Task<(byte[] key, bool iskcv)> GetProvisionKeyAsync(EndPoint endpoint, CancellationToken cancellationToken)
+            public Task<(byte[] Key, bool ProvisioningKey)> GetProvisionKeyAsync(EndPoint endpoint, CancellationToken cancellationToken)
             {
                 throw new InvalidOperationException("Provisioning key credential required but not allowed");
             }

@@ -9,7 +9,6 @@ using Ixdalin.AmcGateway.Application.Services.MessageBuilder;
 using Ixdalin.AmcGateway.Application.Services.NameResolver;
 using Ixdalin.AmcGateway.Application.Services.Pipeline;
 using Ixdalin.AmcGateway.Models;
-using Ixdalin.AmcGateway.Models.Exceptions;
 using System.Net;
 
 namespace Ixdalin.AmcGateway.Application.Services.TelegramDispatcher
@@ -137,7 +136,7 @@ namespace Ixdalin.AmcGateway.Application.Services.TelegramDispatcher
             // Until something has been sent, the header passed here is still null.
             var virtualPacket = _builder.ToSdebPacketPayload(muxPayload, _header);
 
-            var tele = new Telegram(_amcId, virtualPacket, Direction.Outgoing);
+            var tele = new Telegram(_amcId, virtualPacket.ToImmutableArray(), Direction.Outgoing);
 
             // The returned task is not awaited; the pipeline only queues the telegram, and a full
             // queue throws here.

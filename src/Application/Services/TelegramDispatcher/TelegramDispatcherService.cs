@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Immutable;
 using System.Linq;
 using System.Net;
 using System.Reactive.Linq;
@@ -146,7 +147,7 @@ namespace Ixdalin.AmcGateway.Application.Services.TelegramDispatcher
             if (result == null || result?.Length == 0)
                 return;
 
-            var tele = new Telegram(_amcId, result!, Direction.Amc);
+            var tele = new Telegram(_amcId, result!.ToImmutableArray(), Direction.Amc);
             // Not awaited; the pipeline work runs on its own and its outcome is not observed here.
             _pipeline.ProcessAsync(tele);
         }

@@ -1,0 +1,6 @@
+namespace Ixdalin.AmcGateway.Application.Services.Pipeline
+{
+	internal interface ISendingTelegramPipelineAction : ITelegramPipelineAction
+	{
+	}
+}
