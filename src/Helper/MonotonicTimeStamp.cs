@@ -36,11 +36,10 @@ namespace Ixdalin.AmcGateway.Helper
 			if (from._timestamp == default)
 				throw new ArgumentException("MonotonicTimeStamp not initialized, use MonotonicTimeStamp.Now()", nameof(from));
 
-			// Stopwatch ticks become TimeSpan ticks directly, which matches only when
-			// Stopwatch.Frequency is 10,000,000.
+			// Stopwatch ticks are converted to TimeSpan ticks by Stopwatch.Frequency.
 			var diffTicks = to._timestamp - from._timestamp;
 
-			return new TimeSpan(diffTicks);
+			return TimeSpan.FromSeconds((double)diffTicks / Stopwatch.Frequency);
 		}
 
 		public static bool operator >(MonotonicTimeStamp a, MonotonicTimeStamp b)
@@ -66,7 +65,7 @@ namespace Ixdalin.AmcGateway.Helper
 		public MonotonicTimeStamp Add(TimeSpan ts)
 		{
 			// No overflow check: adding to Infinite wraps to a negative value.
-			return new MonotonicTimeStamp(_timestamp + ts.Ticks);
+			return new MonotonicTimeStamp(_timestamp + (long)(ts.TotalSeconds * Stopwatch.Frequency));
 		}
 
 		public TimeSpan Subtract(MonotonicTimeStamp ts)

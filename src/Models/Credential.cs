@@ -25,9 +25,8 @@ namespace Ixdalin.AmcGateway.Models
             if (!Equals(CredentialType, other.CredentialType))
                 return false;
 
-            // Key equality compares array references, so two credentials with the same key bytes
-            // in separate arrays are not equal.
-            if (!Equals(Key, other.Key))
+            // Keys are equal when their bytes are, whichever arrays hold them.
+            if (!Key.AsSpan().SequenceEqual(other.Key))
                 return false;
 
             return true;
@@ -43,8 +42,11 @@ namespace Ixdalin.AmcGateway.Models
 
         public override int GetHashCode()
         {
-            // Hashes the array reference, matching Equals.
-            return HashCode.Combine(CredentialType, Key);
+            // Hashes the key bytes, matching Equals.
+            var hash = new HashCode();
+            hash.Add(CredentialType);
+            hash.AddBytes(Key);
+            return hash.ToHashCode();
         }
 
         public override string ToString()

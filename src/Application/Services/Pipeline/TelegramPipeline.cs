@@ -122,9 +122,11 @@ namespace Ixdalin.AmcGateway.Application.Services.Pipeline
             {
                 try
                 {
-                    await WaitingForConsumerAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-
                     Telegram? tele = await _queue.DequeueAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+
+                    // Waits after taking the telegram, so one that arrives while no consumer is
+                    // connected waits for the next one instead of failing.
+                    await WaitingForConsumerAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                     if (tele != null)
                     {
                         await ProcessTelegramAsync(tele).ConfigureAwait(continueOnCapturedContext: false);
