@@ -69,22 +69,14 @@ namespace Ixdalin.Net.Amc.Communications.AccessManagement
 
         public IObservable<byte[]> WhenPacketReceived => _packets;
 
-        public static async Task<IClientSession<ITransparentAccessClient>> OpenAsync(EndPoint endPoint, IDeviceCommunicationKeyProvider? keyProvider, string mode, CancellationToken cancellationToken)
+        public static Task<IClientSession<ITransparentAccessClient>> OpenAsync(EndPoint endPoint, IDeviceCommunicationKeyProvider? keyProvider, string mode, CancellationToken cancellationToken)
         {
-            var connection = await DeviceConnection.OpenAsync(endPoint, keyProvider, cancellationToken).ConfigureAwait(false);
-            try
+            return DeviceConnection.OpenSessionAsync<ITransparentAccessClient>(endPoint, keyProvider, mode, connection =>
             {
-                await connection.RequestAsync(mode, cancellationToken).ConfigureAwait(false);
-            }
-            catch
-            {
-                connection.Dispose();
-                throw;
-            }
-
-            var client = new TransparentAccessClient(connection);
-            _ = client.ReceiveAsync();
-            return new ClientSession<ITransparentAccessClient>(connection, client);
+                var client = new TransparentAccessClient(connection);
+                _ = client.ReceiveAsync();
+                return client;
+            }, cancellationToken);
         }
 
         public Task SendAsync(byte[] packet, CancellationToken cancellationToken)

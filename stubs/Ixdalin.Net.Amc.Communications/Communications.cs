@@ -93,7 +93,7 @@ namespace Ixdalin.Net.Amc.Communications
         /// <summary>
         /// Connects; with a key provider, authenticates when the device supports SmartSec.
         /// </summary>
-        public static async Task<DeviceConnection> OpenAsync(EndPoint endPoint, IDeviceCommunicationKeyProvider? keyProvider, CancellationToken cancellationToken)
+        private static async Task<DeviceConnection> OpenAsync(EndPoint endPoint, IDeviceCommunicationKeyProvider? keyProvider, CancellationToken cancellationToken)
         {
             if (endPoint == null) throw new ArgumentNullException(nameof(endPoint));
 
@@ -109,6 +109,28 @@ namespace Ixdalin.Net.Amc.Communications
                     await connection.AuthenticateAsync(keyProvider, cancellationToken).ConfigureAwait(false);
                 }
                 return connection;
+            }
+            catch
+            {
+                connection.Dispose();
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Opens a session: connects, authenticates where needed, and sends the request that
+        /// starts the session's mode, if any.
+        /// </summary>
+        public static async Task<IClientSession<T>> OpenSessionAsync<T>(EndPoint endPoint, IDeviceCommunicationKeyProvider? keyProvider, string? mode, Func<DeviceConnection, T> createClient, CancellationToken cancellationToken)
+        {
+            var connection = await OpenAsync(endPoint, keyProvider, cancellationToken).ConfigureAwait(false);
+            try
+            {
+                if (mode != null)
+                {
+                    await connection.RequestAsync(mode, cancellationToken).ConfigureAwait(false);
+                }
+                return new ClientSession<T>(connection, createClient(connection));
             }
             catch
             {

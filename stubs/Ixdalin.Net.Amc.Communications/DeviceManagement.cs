@@ -34,10 +34,9 @@ namespace Ixdalin.Net.Amc.Communications.DeviceManagement
     /// </summary>
     public sealed class DeviceCapabilityClientFactory : IDeviceCapabilityClientFactory
     {
-        public async Task<IClientSession<IDeviceCapabilityClient>> CreateClientSessionAsync(EndPoint endPoint, CancellationToken cancellationToken = default)
+        public Task<IClientSession<IDeviceCapabilityClient>> CreateClientSessionAsync(EndPoint endPoint, CancellationToken cancellationToken = default)
         {
-            var connection = await DeviceConnection.OpenAsync(endPoint, null, cancellationToken).ConfigureAwait(false);
-            return new ClientSession<IDeviceCapabilityClient>(connection, new DeviceCapabilityClient(connection));
+            return DeviceConnection.OpenSessionAsync<IDeviceCapabilityClient>(endPoint, null, null, c => new DeviceCapabilityClient(c), cancellationToken);
         }
     }
 
@@ -50,10 +49,9 @@ namespace Ixdalin.Net.Amc.Communications.DeviceManagement
             _keyProvider = keyProvider ?? throw new ArgumentNullException(nameof(keyProvider));
         }
 
-        public async Task<IClientSession<IDeviceManagementClient>> CreateClientSessionAsync(EndPoint endPoint, CancellationToken cancellationToken = default)
+        public Task<IClientSession<IDeviceManagementClient>> CreateClientSessionAsync(EndPoint endPoint, CancellationToken cancellationToken = default)
         {
-            var connection = await DeviceConnection.OpenAsync(endPoint, _keyProvider, cancellationToken).ConfigureAwait(false);
-            return new ClientSession<IDeviceManagementClient>(connection, new DeviceManagementClient(connection));
+            return DeviceConnection.OpenSessionAsync<IDeviceManagementClient>(endPoint, _keyProvider, null, c => new DeviceManagementClient(c), cancellationToken);
         }
     }
 

@@ -126,10 +126,9 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
             _keyProvider = keyProvider ?? throw new ArgumentNullException(nameof(keyProvider));
         }
 
-        public async Task<IClientSession<IFirmwareClient>> CreateClientSessionAsync(EndPoint endPoint, CancellationToken cancellationToken = default)
+        public Task<IClientSession<IFirmwareClient>> CreateClientSessionAsync(EndPoint endPoint, CancellationToken cancellationToken = default)
         {
-            var connection = await DeviceConnection.OpenAsync(endPoint, _keyProvider, cancellationToken).ConfigureAwait(false);
-            return new ClientSession<IFirmwareClient>(connection, new FirmwareClient(connection));
+            return DeviceConnection.OpenSessionAsync<IFirmwareClient>(endPoint, _keyProvider, null, c => new FirmwareClient(c), cancellationToken);
         }
     }
 

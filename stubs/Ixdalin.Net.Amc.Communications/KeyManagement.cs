@@ -30,20 +30,9 @@ namespace Ixdalin.Net.Amc.Communications.KeyManagement
             _keyProvider = keyProvider ?? throw new ArgumentNullException(nameof(keyProvider));
         }
 
-        public async Task<IClientSession<IKeyManagementClient>> CreateClientSessionAsync(EndPoint endPoint, CancellationToken cancellationToken = default)
+        public Task<IClientSession<IKeyManagementClient>> CreateClientSessionAsync(EndPoint endPoint, CancellationToken cancellationToken = default)
         {
-            var connection = await DeviceConnection.OpenAsync(endPoint, _keyProvider, cancellationToken).ConfigureAwait(false);
-            try
-            {
-                await connection.RequestAsync("KEYMGMT", cancellationToken).ConfigureAwait(false);
-            }
-            catch
-            {
-                connection.Dispose();
-                throw;
-            }
-
-            return new ClientSession<IKeyManagementClient>(connection, new KeyManagementClient(connection, _amcLogger));
+            return DeviceConnection.OpenSessionAsync<IKeyManagementClient>(endPoint, _keyProvider, "KEYMGMT", c => new KeyManagementClient(c, _amcLogger), cancellationToken);
         }
     }
 
