@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Hosting;
@@ -53,6 +54,22 @@ namespace Ixdalin.AmcGateway.Tests
         public static Task<PipeClient> ConnectAsync(string pipeName) => PipeClient.ConnectAsync(pipeName);
 
         /// <summary>
+        /// Connects once the server waits for a client: off Windows a client that connects while
+        /// the server makes its pipe anew is reset, whatever it wrote.
+        /// </summary>
+        public async Task<PipeClient> ConnectWhenWaitingAsync(string pipeName)
+        {
+            for (var i = 0; i < 100; i++)
+            {
+                var log = MainLog();
+                if (Regex.Matches(log, $"Waiting for client to connect to the pipe '{pipeName}'").Count > Regex.Matches(log, $"A client has connect to the pipe '{pipeName}'").Count)
+                    break;
+                await Task.Delay(20);
+            }
+            return await PipeClient.ConnectAsync(pipeName);
+        }
+
+        /// <summary>
         /// Sends one request on a new AmcControl connection and returns the answer.
         /// </summary>
         public static async Task<JObject> RequestAsync(string method, object? parameters = null)
@@ -81,8 +98,13 @@ namespace Ixdalin.AmcGateway.Tests
         {
             await _host.StopAsync();
             _host.Dispose();
+            // The controllers close their pipes after the host has stopped; off Windows a pipe is
+            // a socket file that the next host can only make once it is gone.
+            for (var i = 0; i < 250 && new[] { "AmcControl", "TeleExchange" }.Any(n => File.Exists(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + n))); i++)
+                await Task.Delay(20);
             foreach (var name in _variables)
                 Environment.SetEnvironmentVariable(name, null);
+            Directory.Delete(LogDir, true);
         }
 
         private static string ReadLogs(string dir)

@@ -80,12 +80,12 @@ namespace Ixdalin.AmcGateway.Tests
 
             async Task<string?> SendAndReconnectAsync(string telegram, int delay)
             {
-                await using (var tele = await GatewayHost.ConnectAsync("TeleExchange"))
+                await using (var tele = await gateway.ConnectWhenWaitingAsync("TeleExchange"))
                 {
                     await tele.WriteLineAsync(telegram);
                 }
                 await Task.Delay(delay);
-                await using var reconnected = await GatewayHost.ConnectAsync("TeleExchange");
+                await using var reconnected = await gateway.ConnectWhenWaitingAsync("TeleExchange");
                 return await reconnected.ReadLineAsync(1);
             }
 

@@ -92,7 +92,9 @@ namespace Ixdalin.AmcGateway.Infrastructure.AutofacModules
 			// Both controllers are collected as INamedPipeController; each stays a single instance
 			// so the typed interface and the pipe list share one object.
 			builder.RegisterType<AmcController>().As<IAmcController>().As<INamedPipeController>().SingleInstance();
-			builder.RegisterType<NamedPipe>().As<INamedPipe>();
+			// The controllers dispose each pipe when its client is gone, so the container neither
+			// keeps nor disposes them.
+			builder.RegisterType<NamedPipe>().As<INamedPipe>().ExternallyOwned();
 			builder.RegisterType<NamedPipeFactory>().As<INamedPipeFactory>();
 
 			//the communication library
