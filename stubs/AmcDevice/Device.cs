@@ -166,10 +166,14 @@ namespace AmcDevice
                     return session.Authenticated ? Ok() : Error("key refused");
             }
 
-            if (command is "KEYMGMT" or "SETKEY" or "SECURE" && !SupportsSmartSec)
-                return Error("SmartSec not supported");
-            if (SupportsSmartSec && !session.Authenticated)
-                return Error("authentication required");
+            // Key management and secure sessions need SmartSec and the key the device holds.
+            if (command is "KEYMGMT" or "SETKEY" or "SECURE")
+            {
+                if (!SupportsSmartSec)
+                    return Error("SmartSec not supported");
+                if (!session.Authenticated)
+                    return Error("authentication required");
+            }
 
             switch (command)
             {
