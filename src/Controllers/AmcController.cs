@@ -112,7 +112,15 @@ namespace Ixdalin.AmcGateway.Controllers
                 _logger.LogWarning(ex, "Failed to parse the received command: '{0}'", _scrubber.Scrub(data));
 
                 var jsonResponse = JsonRpcResponse.BuildExceptionResponse(requestId, JsonErrorCodes.FormatError, ex);
-                await pipe.WriteLineAsync(jsonResponse.ToString()).ConfigureAwait(false);
+                try
+                {
+                    await pipe.WriteLineAsync(jsonResponse.ToString()).ConfigureAwait(false);
+                }
+                catch (Exception writeEx)
+                {
+                    // Nothing observes this task, so a reply that cannot be written is logged here.
+                    _logger.LogError(writeEx, "Failed to answer the command that did not parse");
+                }
                 return;
             }
 

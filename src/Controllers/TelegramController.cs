@@ -68,9 +68,8 @@ namespace Ixdalin.AmcGateway.Controllers
         /// <inheritdoc />
         public async Task WaitForConnectionAsync(CancellationToken cancellationToken)
         {
-            // Returns at once when no pipe has been created yet, because null compared with false
-            // is false.
-            while (_pipe?.IsConnected == false)
+            // Also waits while RunAsync has not created a pipe yet.
+            while (_pipe?.IsConnected != true)
             {
                 // Polls every 100 ms until a client is connected or the token is cancelled.
                 cancellationToken.ThrowIfCancellationRequested();
@@ -84,8 +83,8 @@ namespace Ixdalin.AmcGateway.Controllers
             if (tele == null)
                 throw new ArgumentNullException(nameof(tele));
 
-            // Throws a NullReferenceException instead when RunAsync has not created a pipe yet.
-            if (_pipe.IsConnected == false)
+            // No pipe yet (RunAsync has not created one) counts as no client.
+            if (_pipe?.IsConnected != true)
                 throw new InvalidOperationException("No client is connected");
 
             _logger.LogDebug("Sending packet for AMC: '{0}' to pipe: '{1}' (Packet id: {2})", tele.AmcId, tele, tele.Id);
@@ -121,7 +120,15 @@ namespace Ixdalin.AmcGateway.Controllers
                         switch (pipeline)
                         {
                             case not null:
-                                await pipeline.ProcessAsync(tele).ConfigureAwait(false);
+                                try
+                                {
+                                    await pipeline.ProcessAsync(tele).ConfigureAwait(false);
+                                }
+                                catch (Exception ex)
+                                {
+                                    // A rejected telegram (e.g. a full queue) is dropped; the client stays connected.
+                                    _logger.LogWarning(ex, "Failed to process the telegram received from LAC process (Packet id: {0})", tele.Id);
+                                }
                                 break;
                         }
                         break;

@@ -33,13 +33,12 @@ namespace Ixdalin.AmcGateway.Services
         }
 
         /// <summary>
-        /// Each controller loop is started and not awaited, so this returns at once and the host
-        /// finishes starting; the loops run until cancellation.
+        /// Each controller loop is started, and the returned task ends when all of them have ended,
+        /// so stopping the host waits for them; the loops run until cancellation.
         /// </summary>
         protected override Task ExecuteAsync(CancellationToken cancellationToken)
         {
-            _controllers.ForEach(controller => RunAsync(controller, cancellationToken));
-            return Task.CompletedTask;
+            return Task.WhenAll(_controllers.Select(controller => RunAsync(controller, cancellationToken)));
         }
 
         private async Task RunAsync(INamedPipeController controller, CancellationToken cancellationToken)

@@ -67,6 +67,13 @@ namespace Ixdalin.AmcGateway.Tests
 
             answer = await GatewayHost.RequestAsync("UpdateAmc", WithConfiguration("unknown", device.Port, new { }));
             Assert.Equal(-32500, (int)answer["error"]!["code"]!);
+
+            // The endpoint of another AMC is refused, and both stay registered.
+            using var other = StartDevice(48, 48);
+            await GatewayHost.RequestAsync("NewAmc", WithConfiguration("other", other.Port, new { }));
+            answer = await GatewayHost.RequestAsync("UpdateAmc", WithConfiguration("amc", other.Port, new { }));
+            Assert.Equal(-32500, (int)answer["error"]!["code"]!);
+            Assert.Equal(2, (await GatewayHost.RequestAsync("GetKnownAmcs"))["result"]!.Count());
         }
 
         [Fact]

@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
+using Ixdalin.AmcGateway.Controllers;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static Ixdalin.AmcGateway.Tests.Payloads;
 
@@ -69,6 +72,26 @@ namespace Ixdalin.AmcGateway.Tests
             var log = gateway.MainLog();
             Assert.Contains("Failed to parse the data received from LAC process: 'no telegram'", log);
             Assert.Contains("The requested AMC (unknown) is not known.", log);
+
+            // More than the pipeline queues at once: the rest is dropped, and the process stays connected.
+            await tele.WriteLineAsync(string.Concat(Enumerable.Repeat("amc:AQID\n", 5000)));
+            while (await tele.ReadLineAsync(2) != null)
+            {
+            }
+            await tele.WriteLineAsync("amc:BAUG");
+            Assert.Equal("amc:BAUG", await tele.ReadLineAsync());
+            Assert.Contains("Max. queue size (1000) exceeded", gateway.MainLog());
+        }
+
+        [Fact]
+        public async Task AnAnswerWaitsForTheProcessEvenBeforeThePipeIsMade()
+        {
+            // Built but not started, so the controller has made no pipe yet.
+            using var host = Program.CreateHostBuilder(Array.Empty<string>()).Build();
+            var controller = host.Services.GetRequiredService<ITelegramController>();
+
+            using var cts = new CancellationTokenSource(500);
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => controller.WaitForConnectionAsync(cts.Token));
         }
 
         [Fact]

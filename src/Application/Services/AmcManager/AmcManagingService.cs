@@ -59,7 +59,7 @@ namespace Ixdalin.AmcGateway.Application.Services.AmcManager
 
                 // The stale callback removes this controller by id; it does not await the removal
                 // task.
-                var lazyCtx = new Lazy<AmcContext>(_ctxFactory(endpoint, config, () =>
+                var lazyCtx = new Lazy<AmcContext>(() => _ctxFactory(endpoint, config, () =>
                 {
                     StaleAmcDetectedAsync(endpoint);
                 }));
@@ -74,21 +74,22 @@ namespace Ixdalin.AmcGateway.Application.Services.AmcManager
         }
 
         /// <inheritdoc />
-        public Task InitializeAmcAsync(AmcEndpoint endpoint)
+        public async Task InitializeAmcAsync(AmcEndpoint endpoint)
         {
-            // Reads the map without taking the lock.
-            if (!_contexts.TryGetValue(endpoint.Id, out var ctx))
+            Lazy<AmcContext> ctx;
+            using (await _mutex.LockAsync().ConfigureAwait(false))
             {
-                throw new ArgumentException(
-                    $"Endpoint not known ({endpoint.DnsEndPoint.Host}:{endpoint.DnsEndPoint.Port})", nameof(endpoint));
+                if (!_contexts.TryGetValue(endpoint.Id, out ctx))
+                {
+                    throw new ArgumentException(
+                        $"Endpoint not known ({endpoint.DnsEndPoint.Host}:{endpoint.DnsEndPoint.Port})", nameof(endpoint));
+                }
             }
 
             if (!ctx.Value.IsInitialized)
             {
-                return ctx.Value.InitializeAsync();
+                await ctx.Value.InitializeAsync().ConfigureAwait(false);
             }
-
-            return Task.CompletedTask;
         }
 
         /// <inheritdoc />
@@ -103,6 +104,14 @@ namespace Ixdalin.AmcGateway.Application.Services.AmcManager
                 if (!_contexts.TryGetValue(endpoint.Id, out ctx))
                 {
                     throw new ArgumentException("AMC not known", nameof(endpoint));
+                }
+
+                // The new endpoint must not belong to another AMC, else the add below fails after
+                // this one has been removed.
+                if (_endpoints.TryGetValue(endpoint.DnsEndPoint, out var otherId) && otherId != endpoint.Id)
+                {
+                    throw new ArgumentException("Another AMC (" + otherId + ") is already registered with the given endpoint",
+                        nameof(endpoint));
                 }
             }
 

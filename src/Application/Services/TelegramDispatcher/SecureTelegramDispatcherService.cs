@@ -10,6 +10,7 @@ using Ixdalin.AmcGateway.Application.Services.NameResolver;
 using Ixdalin.AmcGateway.Application.Services.Pipeline;
 using Ixdalin.AmcGateway.Models;
 using System.Net;
+using Microsoft.Extensions.Logging;
 
 namespace Ixdalin.AmcGateway.Application.Services.TelegramDispatcher
 {
@@ -24,19 +25,21 @@ namespace Ixdalin.AmcGateway.Application.Services.TelegramDispatcher
         private readonly IAmcResolver _resolver;
         private readonly INameResolverService _nameResolver;
         private readonly IPacketBuilder _builder;
+        private readonly ILogger<SecureTelegramDispatcherService> _logger;
 
         private IClientSession<ITransparentAccessClient>? _clientSession;
         private ITelegramPipeline? _pipeline;
         private SdebHeader? _header;
         private string _amcId;
 
-        public SecureTelegramDispatcherService(Func<IDeviceCommunicationKeyProvider, ITransparentSecureAccessClientFactory> clientFactory, Func<AmcConfiguration, IDeviceCommunicationKeyProvider> keyProviderFactory, IAmcResolver resolver, INameResolverService nameResolver, IPacketBuilder builder)
+        public SecureTelegramDispatcherService(Func<IDeviceCommunicationKeyProvider, ITransparentSecureAccessClientFactory> clientFactory, Func<AmcConfiguration, IDeviceCommunicationKeyProvider> keyProviderFactory, IAmcResolver resolver, INameResolverService nameResolver, IPacketBuilder builder, ILogger<SecureTelegramDispatcherService> logger)
         {
             _clientFactory = clientFactory ?? throw new ArgumentNullException(nameof(clientFactory));
             _keyProviderFactory = keyProviderFactory ?? throw new ArgumentNullException(nameof(keyProviderFactory));
             _resolver = resolver ?? throw new ArgumentNullException(nameof(resolver));
             _nameResolver = nameResolver ?? throw new ArgumentNullException(nameof(nameResolver));
             _builder = builder ?? throw new ArgumentNullException(nameof(builder));
+            _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         }
 
         public async Task InitializeAsync(AmcEndpoint endpoint, AmcConfiguration config)
@@ -139,8 +142,16 @@ namespace Ixdalin.AmcGateway.Application.Services.TelegramDispatcher
             var tele = new Telegram(_amcId, virtualPacket.ToImmutableArray(), Direction.Outgoing);
 
             // The returned task is not awaited; the pipeline only queues the telegram, and a full
-            // queue throws here.
-            _pipeline!.ProcessAsync(tele);
+            // queue throws here. The telegram is then dropped, so the failure stays out of the
+            // device library's receiving.
+            try
+            {
+                _pipeline!.ProcessAsync(tele);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Failed to process the telegram received from AMC: '{0}' (Packet id: {1})", _amcId, tele.Id);
+            }
         }
     }
 }

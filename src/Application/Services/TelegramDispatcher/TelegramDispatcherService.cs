@@ -12,6 +12,7 @@ using Ixdalin.AmcGateway.Helper;
 using Ixdalin.AmcGateway.Models;
 using Ixdalin.Net.Amc.Communications;
 using Ixdalin.Net.Amc.Communications.AccessManagement;
+using Microsoft.Extensions.Logging;
 
 namespace Ixdalin.AmcGateway.Application.Services.TelegramDispatcher
 {
@@ -70,17 +71,19 @@ namespace Ixdalin.AmcGateway.Application.Services.TelegramDispatcher
         private readonly ITransparentClassicAccessClientFactory _transparentClientFactory;
         private readonly IAmcResolver _resolver;
         private readonly INameResolverService _nameResolver;
+        private readonly ILogger<PassThroughTelegramDispatcherService> _logger;
 
         private IClientSession<ITransparentAccessClient>? _clientSession;
         private ITelegramPipeline? _pipeline;
         private string? _amcId;
 
         public PassThroughTelegramDispatcherService(ITransparentClassicAccessClientFactory transparentClientFactory, IAmcResolver
-    resolver, INameResolverService nameResolver)
+    resolver, INameResolverService nameResolver, ILogger<PassThroughTelegramDispatcherService> logger)
         {
             _transparentClientFactory = transparentClientFactory ?? throw new ArgumentNullException(nameof(transparentClientFactory));
             _resolver = resolver ?? throw new ArgumentNullException(nameof(resolver));
             _nameResolver = nameResolver ?? throw new ArgumentNullException(nameof(nameResolver));
+            _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         }
 
         public async Task InitializeAsync(AmcEndpoint endpoint, AmcConfiguration config)
@@ -148,8 +151,16 @@ namespace Ixdalin.AmcGateway.Application.Services.TelegramDispatcher
                 return;
 
             var tele = new Telegram(_amcId, result!.ToImmutableArray(), Direction.Amc);
-            // Not awaited; the pipeline work runs on its own and its outcome is not observed here.
-            _pipeline.ProcessAsync(tele);
+            // Not awaited; the pipeline only queues the telegram, and a full queue throws here. The
+            // telegram is then dropped, so the failure stays out of the device library's receiving.
+            try
+            {
+                _pipeline.ProcessAsync(tele);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Failed to process the telegram received from AMC: '{0}' (Packet id: {1})", _amcId, tele.Id);
+            }
         }
     }
 }
