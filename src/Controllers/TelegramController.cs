@@ -126,7 +126,8 @@ namespace Ixdalin.AmcGateway.Controllers
                                 }
                                 catch (Exception ex)
                                 {
-                                    // A rejected telegram (e.g. a full queue) is dropped; the client stays connected.
+                                    // A rejected telegram (e.g. a full queue) is dropped; the client
+                                    // stays connected.
                                     _logger.LogWarning(ex, "Failed to process the telegram received from LAC process (Packet id: {0})", tele.Id);
                                 }
                                 break;
