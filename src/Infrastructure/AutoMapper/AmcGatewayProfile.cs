@@ -95,7 +95,7 @@ namespace Ixdalin.AmcGateway.Infrastructure.AutoMapper
                 throw new ArgumentNullException(nameof(host));
 
             // Valid ports are 1 to 65535; 0 and negatives are rejected.
-            if (port < 1 || port > Convert.ToInt32(UInt16.MaxValue))
+            if (port < 1 || port > IPEndPoint.MaxPort)
                 throw new ArgumentOutOfRangeException(nameof(port));
 
             return new DnsEndPoint(host, port);

@@ -65,7 +65,7 @@ namespace Ixdalin.AmcGateway.Application.Services.Capabilities
             using var session = await _dcClientFactory.CreateClientSessionAsync(ep, cancellationToken).ConfigureAwait(false);
             var res = await session.Client.IsSmartSecSupportedAsync(cancellationToken).ConfigureAwait(false);
 
-            ((ILogger)_logger).LogAmcDebug(amcEndpoint, "SmartSec Capable: {0}", res);
+            _logger.LogAmcDebug(amcEndpoint, "SmartSec Capable: {0}", res);
             return res;
         }
 
@@ -78,7 +78,7 @@ namespace Ixdalin.AmcGateway.Application.Services.Capabilities
             using var session = await _dcClientFactory.CreateClientSessionAsync(ep, cancellationToken).ConfigureAwait(false);
             var res = await session.Client.IsHscSessionActiveAsync(cancellationToken).ConfigureAwait(false);
 
-            ((ILogger)_logger).LogAmcDebug(amcEndpoint, "HSC session active: {0}", res);
+            _logger.LogAmcDebug(amcEndpoint, "HSC session active: {0}", res);
             return res;
         }
 
