@@ -83,22 +83,22 @@ namespace Ixdalin.AmcGateway.NamedPipes
 
                     // WithCancellation stops only the wait. The read continues underneath, so a
                     // later read on the same reader can follow a read that was not finished.
-                    var rt = await _reader.ReadLineAsync()
-                                          .WithCancellation(cancellationToken)
-                                          .ConfigureAwait(false);
+                    var line = await _reader.ReadLineAsync()
+                                            .WithCancellation(cancellationToken)
+                                            .ConfigureAwait(false);
 
                     // Null means the client closed its end. The caller gets null, and the pipe no
                     // longer counts as connected.
-                    if (rt != null)
+                    if (line != null)
                     {
-                        _logger.LogDebug("Read from pipe {0}: '{1}'", _pipeName, _formatter.FormatTelegram(rt));
+                        _logger.LogDebug("Read from pipe {0}: '{1}'", _pipeName, _formatter.FormatTelegram(line));
                     }
                     else
                     {
                         _endOfStream = true;
                     }
 
-                    return rt;
+                    return line;
                 }
                 catch (Exception ex)
                 {

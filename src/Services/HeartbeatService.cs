@@ -43,9 +43,9 @@ namespace Ixdalin.AmcGateway.Services
         private async Task LogStatusAsync()
         {
             // A failure here escapes ExecuteAsync and ends the heartbeat for the rest of the run.
-            var amcConfigs = await _amcManagingService.QueryAsync();
+            var amcEndpoints = await _amcManagingService.QueryAsync();
 
-            _logger.LogInformation("Heartbeat - # configured AMCs: {Amount}", amcConfigs.Count);
+            _logger.LogInformation("Heartbeat - # configured AMCs: {Amount}", amcEndpoints.Count);
         }
     }
 }

@@ -210,9 +210,9 @@ namespace Ixdalin.AmcGateway.Application.Services.AmcManager
 
             // Copied to a list before iterating, because disposing does not alter the map but
             // callbacks might.
-            foreach (var amcId in _contexts.Values.ToList())
+            foreach (var ctx in _contexts.Values.ToList())
             {
-                amcId?.Value?.Dispose();
+                ctx?.Value?.Dispose();
             }
 
             _contexts.Clear();

@@ -46,11 +46,11 @@ namespace Ixdalin.AmcGateway.Application.Services.TelegramDispatcher
             byte[]? current = null;
             byte[]? previous = null;
 
-            var singleKey = _configuration.CurrentCommunicationKey;
+            var currentKey = _configuration.CurrentCommunicationKey;
             // Only keys of type CustomKey are returned; any other stored type yields null for that
             // slot.
-            if (singleKey != null && IsCustomKey(singleKey) == true)
-                current = singleKey.Key;
+            if (currentKey != null && IsCustomKey(currentKey) == true)
+                current = currentKey.Key;
 
             var previousKey = _configuration.PreviousCommunicationKey;
             if (previousKey != null && IsCustomKey(previousKey) == true)
@@ -144,13 +144,13 @@ namespace Ixdalin.AmcGateway.Application.Services.TelegramDispatcher
             }
         }
 
-        private void OnTelegramReceived(byte[] result)
+        private void OnTelegramReceived(byte[] packet)
         {
             // Empty or null packets are dropped before any telegram is built.
-            if (result == null || result?.Length == 0)
+            if (packet == null || packet?.Length == 0)
                 return;
 
-            var tele = new Telegram(_amcId, result!.ToImmutableArray(), Direction.Amc);
+            var tele = new Telegram(_amcId, packet!.ToImmutableArray(), Direction.Amc);
             // Not awaited; the pipeline only queues the telegram, and a full queue throws here. The
             // telegram is then dropped, so the failure stays out of the device library's receiving.
             try
