@@ -59,9 +59,7 @@ namespace Ixdalin.AmcGateway
             // executable's folder there; a console run keeps the working directory.
             if (WindowsServiceHelpers.IsWindowsService())
             {
-                var module = Process.GetCurrentProcess().MainModule;
-                var fileName = module.FileName;
-                currentDirectory = Path.GetDirectoryName(fileName);
+                currentDirectory = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
             }
             else
             {

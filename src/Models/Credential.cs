@@ -52,8 +52,7 @@ namespace Ixdalin.AmcGateway.Models
         public override string ToString()
         {
             // The key bytes are never written out, so logging a credential does not show it.
-            const string extract = "...";
-            return $"{nameof(Credential)}(type={CredentialType}, key={extract})";
+            return $"{nameof(Credential)}(type={CredentialType}, key=...)";
         }
     }
 }
