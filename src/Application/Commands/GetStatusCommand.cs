@@ -78,8 +78,8 @@ namespace Ixdalin.AmcGateway.Application.Commands
 
                     using var kcts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
                     var res = await _keyVerificationService.VerifyUsedKeyAsync(cmd.Endpoint, null, kcts.Token).ConfigureAwait(false);
-                    // Any key type other than the default counts as provisioned.
-                    isProvisioned = res != default(UsedDeviceKey);
+                    // Any key other than the provisioning key counts as provisioned.
+                    isProvisioned = res != UsedDeviceKey.ProvisionKey;
                 }
                 else
                 {
