@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using Ixdalin.AmcGateway.Helper;
 using Microsoft.Extensions.Logging;
 
 namespace Ixdalin.AmcGateway.Application.Services.NameResolver
@@ -17,7 +18,7 @@ namespace Ixdalin.AmcGateway.Application.Services.NameResolver
     {
         private sealed class CachedName
         {
-            public CachedName(string host, IPAddress ipAddress, Ixdalin.AmcGateway.Helper.MonotonicTimeStamp expirationTime)
+            public CachedName(string host, IPAddress ipAddress, MonotonicTimeStamp expirationTime)
             {
                 Host = host;
                 IPAddress = ipAddress;
@@ -28,7 +29,7 @@ namespace Ixdalin.AmcGateway.Application.Services.NameResolver
 
             public IPAddress IPAddress { get; }
 
-            public Ixdalin.AmcGateway.Helper.MonotonicTimeStamp ExpirationTime { get; }
+            public MonotonicTimeStamp ExpirationTime { get; }
         }
 
         private static readonly TimeSpan MaxCacheAge = TimeSpan.FromMinutes(1.0);
@@ -62,7 +63,7 @@ namespace Ixdalin.AmcGateway.Application.Services.NameResolver
             // overwritten.
             if (_cache.TryGetValue(dnsEndpoint.Host, out CachedName? cachedName))
             {
-                if (Ixdalin.AmcGateway.Helper.MonotonicTimeStamp.Now() <= cachedName.ExpirationTime)
+                if (MonotonicTimeStamp.Now() <= cachedName.ExpirationTime)
                 {
                     return new IPEndPoint(cachedName.IPAddress, dnsEndpoint.Port);
                 }
@@ -71,7 +72,7 @@ namespace Ixdalin.AmcGateway.Application.Services.NameResolver
             if (IPAddress.TryParse(dnsEndpoint.Host, out IPAddress? ipAddress))
             {
                 // TryAdd keeps an existing entry, which for a literal address is the same address.
-                _cache.TryAdd(dnsEndpoint.Host, new CachedName(dnsEndpoint.Host, ipAddress, Ixdalin.AmcGateway.Helper.MonotonicTimeStamp.Infinite));
+                _cache.TryAdd(dnsEndpoint.Host, new CachedName(dnsEndpoint.Host, ipAddress, MonotonicTimeStamp.Infinite));
                 return new IPEndPoint(ipAddress, dnsEndpoint.Port);
             }
 
@@ -105,7 +106,7 @@ namespace Ixdalin.AmcGateway.Application.Services.NameResolver
             }
 
             // The entry stays valid until now plus the cache age, one minute by default.
-            _cache[dnsEndpoint.Host] = new CachedName(dnsEndpoint.Host, ipAddress, Ixdalin.AmcGateway.Helper.MonotonicTimeStamp.Now().Add(_maxCacheAge));
+            _cache[dnsEndpoint.Host] = new CachedName(dnsEndpoint.Host, ipAddress, MonotonicTimeStamp.Now().Add(_maxCacheAge));
             _logger.LogInformation("Resolved '{HostName}' to IP '{IP}", dnsEndpoint.Host, ipAddress);
 
             return new IPEndPoint(ipAddress, dnsEndpoint.Port);
